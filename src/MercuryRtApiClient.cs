@@ -43,8 +43,7 @@ namespace MercuryRtApiSdk
 
         public bool SendCreateProjectCommand(double fps, string imageDirPath, string projectPath)
         {
-            // With no Trim here, a null or empty argument leaves an extra space in the command.
-            var command = string.Join(" ", "CREATEPROJECT", fps, imageDirPath, projectPath);
+            var command = string.Join(" ", "CREATEPROJECT", fps.ToString(CultureInfo.InvariantCulture), Quote(imageDirPath), Quote(projectPath));
             return SendCommand(command);
         }
 
@@ -56,7 +55,7 @@ namespace MercuryRtApiSdk
 
         public bool SendLoadCalibrationCommand(int? sceneId, params string[] calibrationFilePaths)
         {
-            var pathList = string.Join(" ", calibrationFilePaths);
+            var pathList = string.Join(" ", calibrationFilePaths.Select(Quote));
             // A null sceneId becomes an empty field, giving a double space after
             // "LOADCALIBRATION".
             var command = string.Join(" ", "LOADCALIBRATION", sceneId, pathList);
@@ -78,9 +77,9 @@ namespace MercuryRtApiSdk
 
         public bool SendStartCommand(bool modeAutoNotManual)
         {
-            // Set before sending so that values streamed right after the reply are raised as
-            // events instead of being queued.
-            _computedValuesExpected = true;
+            // Set before sending so that values an AUTO test streams right after the reply are
+            // raised as events; in MANUAL, the replies of GETVALS and GETLAST stay queued.
+            _computedValuesExpected = modeAutoNotManual;
             var command = string.Join(" ", "START", modeAutoNotManual ? "AUTO" : "MANUAL");
             var sendResult = SendCommandWithExpectedStop(command);
             // If the send fails, streaming is turned off again so later replies are not parsed as
@@ -155,11 +154,9 @@ namespace MercuryRtApiSdk
 
         public bool SendSetLengthCommand(int? sceneId, double value, string probeId = "")
         {
-            // The double is formatted with the current culture, so a culture that uses a decimal
-            // comma sends "1,5" instead of "1.5".
             var command = sceneId != null ?
-                string.Join(" ", "SETLENGTH", sceneId, value).Trim() :
-                string.Join(" ", "SETLENGTH", value).Trim();
+                string.Join(" ", "SETLENGTH", sceneId, value.ToString(CultureInfo.InvariantCulture)).Trim() :
+                string.Join(" ", "SETLENGTH", value.ToString(CultureInfo.InvariantCulture)).Trim();
 
             if (!string.IsNullOrEmpty(probeId)) {
                 command = command + " " + probeId;
@@ -171,8 +168,8 @@ namespace MercuryRtApiSdk
         public bool SendSetTotalLengthCommand(int? sceneId, double value, string probeId = "")
         {
             var command = sceneId != null ?
-                string.Join(" ", "SETTOTALLENGTH", sceneId, value).Trim() :
-                string.Join(" ", "SETTOTALLENGTH", value).Trim();
+                string.Join(" ", "SETTOTALLENGTH", sceneId, value.ToString(CultureInfo.InvariantCulture)).Trim() :
+                string.Join(" ", "SETTOTALLENGTH", value.ToString(CultureInfo.InvariantCulture)).Trim();
 
             if (!string.IsNullOrEmpty(probeId)) {
                 command = command + " " + probeId;
@@ -184,8 +181,8 @@ namespace MercuryRtApiSdk
         public bool SendSetWidthCommand(int? sceneId, double value, string probeId = "")
         {
             var command = sceneId != null ?
-                string.Join(" ", "SETWIDTH", sceneId, value).Trim() :
-                string.Join(" ", "SETWIDTH", value).Trim();
+                string.Join(" ", "SETWIDTH", sceneId, value.ToString(CultureInfo.InvariantCulture)).Trim() :
+                string.Join(" ", "SETWIDTH", value.ToString(CultureInfo.InvariantCulture)).Trim();
 
             if (!string.IsNullOrEmpty(probeId)) {
                 command = command + " " + probeId;
@@ -196,9 +193,7 @@ namespace MercuryRtApiSdk
 
         public bool SendSetOffsetCommand(double offset)
         {
-            // Formatted with the current culture; ParseValues reads replies using the invariant
-            // culture.
-            var command = string.Join(" ", "SETOFFSET", offset).Trim();
+            var command = string.Join(" ", "SETOFFSET", offset.ToString(CultureInfo.InvariantCulture)).Trim();
             return SendCommand(command);
         }
 
@@ -235,7 +230,7 @@ namespace MercuryRtApiSdk
                 fullCommand += " " + cameraId;
             fullCommand = string.Join(" ", fullCommand, command).Trim();
             // A null value leaves just the command, since Trim removes the trailing space.
-            fullCommand = string.Join(" ", fullCommand, value).Trim();
+            fullCommand = string.Join(" ", fullCommand, value?.ToString(CultureInfo.InvariantCulture)).Trim();
             return SendCommand(fullCommand);
         }
 
@@ -324,6 +319,9 @@ namespace MercuryRtApiSdk
             }
             return notification;
         }
+
+        // The server base splits paths where a quote, a space and a quote meet, and strips the quotes.
+        private static string Quote(string path) => "\"" + path + "\"";
 
         private bool SendCommand(string command)
         {

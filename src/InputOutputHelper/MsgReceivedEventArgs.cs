@@ -1,0 +1,14 @@
+using System;
+
+namespace InputOutputHelper
+{
+    public class MsgReceivedEventArgs<T> : EventArgs
+    {
+        public MsgReceivedEventArgs(T message)
+        {
+            Message = message;
+        }
+
+        public T Message { get; }
+    }
+}
