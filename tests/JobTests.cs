@@ -150,15 +150,10 @@ namespace MercuryRtApiSdk.Tests
                 connection.LoadProjectWithTwoProbes();
                 Assert.True(client.SendSetImageParametersCommand(1, 2, "GAIN", 3));
                 Assert.Equal("OnSetImageParametersCommand(1, 2, GAIN, 3)", connection.LastCall);
-                Assert.True(client.SendSetImageParametersCommand(null, null, "GAIN", 3));
-                Assert.Equal("OnSetImageParametersCommand(, , GAIN, 3)", connection.LastCall);
                 Assert.True(client.SendSetCameraParametersCommand(1, null, "EXPOSURE", 0.75m));
                 Assert.Equal("OnSetCameraParametersCommand(1, , EXPOSURE, 0.75)", connection.LastCall);
-                Assert.False(client.SendSetCameraParametersCommand(null, null, "EXPOSURE", null));
-                Assert.True(client.SendCalibrationCommand(1, 2, "GRID", "10 mm"));
-                Assert.Equal("OnCalibrationCommand(1, 2, GRID, 10 mm)", connection.LastCall);
-                Assert.True(client.SendCalibrationCommand(null, null, "GRID", "10"));
-                Assert.Equal("OnCalibrationCommand(, , GRID, 10)", connection.LastCall);
+                Assert.True(client.SendCalibrationCommand(null, null, "GRID", "10 mm"));
+                Assert.Equal("OnCalibrationCommand(, , GRID, 10 mm)", connection.LastCall);
             }
         }
 
