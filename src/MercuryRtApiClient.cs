@@ -287,12 +287,17 @@ namespace MercuryRtApiSdk
         private bool SendCommandWithExpectedStop(string command)
         {
             // Set before sending, because STOPPED can arrive right after the send.
+            var testWasRunning = _stopNotificationExpected;
             _stopNotificationExpected = true;
             if (SendCommand(command))
                 return true;
-            // A failed send also stops value streaming, which undoes what SendStartCommand set up.
-            _computedValuesExpected = false;
-            _stopNotificationExpected = false;
+            // A failed send also stops value streaming, which undoes what SendStartCommand set up;
+            // a refused STOP or RECOMPUTE leaves a running test's streaming and stop tracking on.
+            if (!testWasRunning)
+            {
+                _computedValuesExpected = false;
+                _stopNotificationExpected = false;
+            }
             return false;
         }
 

@@ -32,6 +32,10 @@ namespace MercuryRtApiSdk.Tests
                     connection.LoadProjectWithTwoProbes();
                     Assert.True(connection.Client.SendSetLengthCommand(null, 1.5));
                     Assert.Equal("OnSetLengthCommand(, 1.5, )", connection.LastCall);
+                    Assert.True(connection.Client.SendSetTotalLengthCommand(null, 2.5));
+                    Assert.Equal("OnSetTotalLengthCommand(, 2.5, )", connection.LastCall);
+                    Assert.True(connection.Client.SendSetWidthCommand(1, 0.75));
+                    Assert.Equal("OnSetWidthCommand(1, 0.75, )", connection.LastCall);
                     Assert.True(connection.Client.SendSetOffsetCommand(0.25));
                     Assert.Equal("OnSetOffsetCommand(0.25)", connection.LastCall);
                     Directory.CreateDirectory(Path.Combine(connection.Folder, "images"));
