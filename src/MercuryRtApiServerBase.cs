@@ -360,11 +360,11 @@ namespace MercuryRtApiSdk {
     private void ProcessSetImageParametersCommand(IReadOnlyList<string> arguments) {
       int? sceneOrCameraId;
       int? cameraId;
-      int arugmentIndex;
-      GetSceneAndCameraIdsIfAny(arguments, out sceneOrCameraId, out cameraId, out arugmentIndex);
+      int argumentIndex;
+      GetSceneAndCameraIdsIfAny(arguments, out sceneOrCameraId, out cameraId, out argumentIndex);
       string command;
       int? set;
-      GetImageParameters(arguments, out command, out set, arugmentIndex);
+      GetImageParameters(arguments, out command, out set, argumentIndex);
 
       ProcessSimpleCommand("SETIMAGEPARAMETERS", ApiCommandInvalidityConditions.ProjectClosed | ApiCommandInvalidityConditions.OfflineProject | ApiCommandInvalidityConditions.NullCameraProject | ApiCommandInvalidityConditions.TestRunning | ApiCommandInvalidityConditions.NotSupportedByLicense, () => OnSetImageParametersCommand(sceneOrCameraId, cameraId, command, set));
     }
