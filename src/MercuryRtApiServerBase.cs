@@ -51,7 +51,7 @@ namespace MercuryRtApiSdk {
     /// This method could be overidden by the inherited method to specify a custom handler of received messages.
     /// </summary>
     /// <param name="sender">The origin of the event.</param>
-    /// <param name="e">The MsgReceivedArgs instance containing the event data.</param>
+    /// <param name="e">The MsgReceivedEventArgs instance containing the event data.</param>
     protected override void OnMessageReceived(object sender, MsgReceivedEventArgs<string> e) {
       var commandItems = e.Message.Trim().Split();
 
